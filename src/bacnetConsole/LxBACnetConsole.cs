@@ -77,11 +77,11 @@ namespace bacnetConsole
                         {
                             if (CommandLine["T"] != null)
                             {
-                                bacnetDriver = new LxBacnetDriver(CommandLine["IP"], Convert.ToInt16(CommandLine["P"]), TimeSpan.FromMilliseconds(Convert.ToDouble(CommandLine["T"])));
+                                bacnetDriver = new LxBacnetDriver(CommandLine["IP"], Convert.ToInt32(BACHttpPort), TimeSpan.FromMilliseconds(Convert.ToDouble(CommandLine["T"])));
                             }
                             else
                             {
-                                bacnetDriver = new LxBacnetDriver(CommandLine["IP"], Convert.ToInt32(CommandLine["P"]));
+                                bacnetDriver = new LxBacnetDriver(CommandLine["IP"], Convert.ToInt32(BACHttpPort));
                             }
                         }
                         catch
