@@ -165,8 +165,8 @@ namespace Talvelor.MG.AutoTest.ProtocolDrivers
         static readonly string[] ShortTypes = { "AI", "AO", "AV", "BI", "BO", "BV", null, null, "DEVICE", null, null, null, null, "MI", "MO", null, null, null, null, "MV" };
         static readonly string[] LongTypes = { "ANALOG-INPUT", "ANALOG-OUTPUT", "ANALOG-VALUE", "BINARY-INPUT", "BINARY-OUTPUT", "BINARY-VALUE", null, null, "DEVICE", null, null, null, null, "MULTISTATE-INPUT", "MULTISTATE-OUTPUT", null, null, null, null, "MULTISTATE-VALUE" };
 
-        const byte ConfirmedCovNotification = 1, SubscribeCov = 5, ReadProperty = 12, WriteProperty_ = 15;
-        const byte UnconfirmedCovNotification = 2;
+        const byte ServiceConfirmedCovNotification = 1, ServiceSubscribeCov = 5, ServiceReadProperty = 12, ServiceWriteProperty = 15;
+        const byte ServiceUnconfirmedCovNotification = 2;
         const uint SubscriberProcessId = 1;
         // What Tag gives as the length of a context opening or closing tag.
         const int OpeningTag = -1, ClosingTag = -2;
@@ -200,7 +200,7 @@ namespace Talvelor.MG.AutoTest.ProtocolDrivers
             {
                 Tagged(request, 0x28, uint.Parse(arrayIndex, CultureInfo.InvariantCulture));
             }
-            byte[] d = Request(ReadProperty, request, out int p);
+            byte[] d = Request(ServiceReadProperty, request, out int p);
             // The ack repeats the object, property and index; the value follows in tag 3.
             for (int len; Tag(d, ref p, out _, out len) != 3 || len != OpeningTag; p += len)
             {
@@ -227,7 +227,7 @@ namespace Talvelor.MG.AutoTest.ProtocolDrivers
                     break;
             }
             request.Add(0x3F);
-            Request(WriteProperty_, request, out _);
+            Request(ServiceWriteProperty, request, out _);
         }
 
         /// <summary>
@@ -241,18 +241,18 @@ namespace Talvelor.MG.AutoTest.ProtocolDrivers
             Tagged(request, 0x18, ParseObjectId(objectId), 4);
             Tagged(request, 0x28, confirmed ? 1u : 0u);
             Tagged(request, 0x38, (uint)lifetimeSeconds);
-            Request(SubscribeCov, request, out _);
+            Request(ServiceSubscribeCov, request, out _);
             DateTime end = DateTime.UtcNow.AddSeconds(lifetimeSeconds);
             for (int p; (p = Receive(end, out byte[] d)) >= 0;)
             {
-                bool isConfirmed = d[p] >> 4 == 0 && d[p + 3] == ConfirmedCovNotification;
-                if (isConfirmed || (d[p] >> 4 == 1 && d[p + 1] == UnconfirmedCovNotification))
+                bool isConfirmed = d[p] >> 4 == 0 && d[p + 3] == ServiceConfirmedCovNotification;
+                if (isConfirmed || (d[p] >> 4 == 1 && d[p + 1] == ServiceUnconfirmedCovNotification))
                 {
                     Console.WriteLine(Notification(d, p + (isConfirmed ? 4 : 2)));
                 }
                 if (isConfirmed)
                 {
-                    Send(new byte[] { 0x20, d[p + 2], ConfirmedCovNotification }, 0x00);
+                    Send(new byte[] { 0x20, d[p + 2], ServiceConfirmedCovNotification }, 0x00);
                 }
             }
         }
