@@ -28,14 +28,14 @@ function add(type, name, presentValue) {
 
 const device = add(O.DEVICE, 'Stand-in device');
 device[P.VENDOR_NAME] = [{ type: T.CHARACTER_STRING, value: 'Stand-in' }];
-for (const [type, name] of [[O.ANALOG_INPUT, 'AI'], [O.ANALOG_OUTPUT, 'AO'], [O.ANALOG_VALUE, 'AV']]) {
-  add(type, `${name} 1`, { type: T.REAL, value: 21.5 });
-}
-for (const [type, name] of [[O.BINARY_INPUT, 'BI'], [O.BINARY_OUTPUT, 'BO'], [O.BINARY_VALUE, 'BV']]) {
-  add(type, `${name} 1`, { type: T.ENUMERATED, value: 0 });
-}
-for (const [type, name] of [[O.MULTI_STATE_INPUT, 'MI'], [O.MULTI_STATE_OUTPUT, 'MO'], [O.MULTI_STATE_VALUE, 'MV']]) {
-  add(type, `${name} 1`, { type: T.UNSIGNED_INTEGER, value: 1 });
+// The present value each family starts with, by the first letter of its short name.
+const initial = { A: { type: T.REAL, value: 21.5 }, B: { type: T.ENUMERATED, value: 0 }, M: { type: T.UNSIGNED_INTEGER, value: 1 } };
+for (const [type, name] of [
+  [O.ANALOG_INPUT, 'AI'], [O.ANALOG_OUTPUT, 'AO'], [O.ANALOG_VALUE, 'AV'],
+  [O.BINARY_INPUT, 'BI'], [O.BINARY_OUTPUT, 'BO'], [O.BINARY_VALUE, 'BV'],
+  [O.MULTI_STATE_INPUT, 'MI'], [O.MULTI_STATE_OUTPUT, 'MO'], [O.MULTI_STATE_VALUE, 'MV'],
+]) {
+  add(type, `${name} 1`, initial[name[0]]);
 }
 device[P.OBJECT_LIST] = [...objects.values()].map((props) => props[P.OBJECT_IDENTIFIER][0]);
 
