@@ -37,8 +37,8 @@ namespace bacnetConsole
             else
             {
                 // Lookups below are case-insensitive, so /ip and /IP are the same key. Required
-                // options are checked in the order IP, B, I, R, and only the first missing one is
-                // reported.
+                // options are checked in the order IP, B, I, R (not needed for COV), and only the
+                // first missing one is reported.
                 Arguments CommandLine = new Arguments(args);
                 if (CommandLine["IP"] == null)
                 {
@@ -59,7 +59,7 @@ namespace bacnetConsole
                     {
                         writeErrorMessage("Instance Number");
                     }
-                    else if (CommandLine["R"] == null)
+                    else if (CommandLine["R"] == null && CommandLine["confirmedCOV"] == null)
                     {
                         writeErrorMessage("Property ID");
                     }
@@ -98,9 +98,13 @@ namespace bacnetConsole
                             if (CommandLine["V"] != null)
                             {
                                 float convertedValue = 0;
-                                // On a parse failure TryParse leaves 0, so a non-numeric /V is
-                                // written as 0.
-                                float.TryParse(CommandLine["V"], out convertedValue);
+                                // A non-numeric /V is not written; the run ends with an error.
+                                if (!float.TryParse(CommandLine["V"], out convertedValue))
+                                {
+                                    Console.WriteLine("ERROR Write Value " + CommandLine["V"] + " is not a number");
+                                    bacnetDriver.Close();
+                                    return;
+                                }
                                 // Only the first two hyphen parts are used, e.g. ANALOG-OUTPUT
                                 // with /I=7 becomes "AO-7".
                                 if ((CommandLine["B"].Contains("-")))

@@ -95,10 +95,14 @@ namespace bacnetConsole
 
             if (arguments["V"] != null)
             {
-                // If /V is not a valid float, TryParse leaves val at 0 and zero is written, with
-                // no error reported.
+                // If /V is not a valid float, nothing is written and the run ends with an error.
                 float val = 0.0f;
-                float.TryParse(arguments["V"],out val);
+                if (!float.TryParse(arguments["V"],out val))
+                {
+                    Console.WriteLine("ERROR Write Value " + arguments["V"] + " is not a number");
+                    bacnetDriver.Close();
+                    return;
+                }
 
                 if (arguments["B"].Contains("-"))
                 {

@@ -91,6 +91,7 @@ namespace bacnetConsole.Tests
         public void WritesAndReadsBack(string type, string value)
         {
             Assert.Equal("Value " + value + " sent", OnDevice("/B=" + type, "/I=1", "/R=PRESENT_VALUE", "/V=" + value));
+            Assert.StartsWith("ERROR Write Value abc is not a number", OnDevice("/B=" + type, "/I=1", "/R=PRESENT_VALUE", "/V=abc"));
             Assert.Equal(value, OnDevice("/B=" + type, "/I=1", "/R=PRESENT_VALUE"));
         }
 
