@@ -15,7 +15,7 @@ namespace bacnetConsole
 
         static void Main(string[] args)
         {
-            string BACHttpPort = "47808";
+            string bacnetPort = "47808";
             if (args.Length == 0)
             {
                 writeErrorMessage("");
@@ -46,9 +46,9 @@ namespace bacnetConsole
                 }
                 else
                 {
-                    if (CommandLine["P"] != null)   // if local port specified, use that
+                    if (CommandLine["P"] != null)   // the device port to send to, 47808 if not given
                     {
-                        BACHttpPort = CommandLine["P"];
+                        bacnetPort = CommandLine["P"];
                     }
 
                     if (CommandLine["B"] == null)
@@ -77,11 +77,11 @@ namespace bacnetConsole
                         {
                             if (CommandLine["T"] != null)
                             {
-                                bacnetDriver = new LxBacnetDriver(CommandLine["IP"], Convert.ToInt32(BACHttpPort), TimeSpan.FromMilliseconds(Convert.ToDouble(CommandLine["T"])));
+                                bacnetDriver = new LxBacnetDriver(CommandLine["IP"], Convert.ToInt32(bacnetPort), TimeSpan.FromMilliseconds(Convert.ToDouble(CommandLine["T"])));
                             }
                             else
                             {
-                                bacnetDriver = new LxBacnetDriver(CommandLine["IP"], Convert.ToInt32(BACHttpPort));
+                                bacnetDriver = new LxBacnetDriver(CommandLine["IP"], Convert.ToInt32(bacnetPort));
                             }
                         }
                         catch
