@@ -107,7 +107,7 @@ namespace bacnetConsole
                                 }
                                 // Only the first two hyphen parts are used, e.g. ANALOG-OUTPUT
                                 // with /I=7 becomes "AO-7".
-                                if ((CommandLine["B"].Contains("-")))
+                                if (CommandLine["B"].Contains("-"))
                                 {
                                     OID = getConvertedObjectID(CommandLine["B"].Split('-')[0], CommandLine["B"].Split('-')[1], CommandLine["I"]);
                                 }
@@ -119,7 +119,7 @@ namespace bacnetConsole
                             }
                             else
                             {
-                                if ((CommandLine["B"].Contains("-")))
+                                if (CommandLine["B"].Contains("-"))
                                 {
                                     OID = getConvertedObjectID(CommandLine["B"].Split('-')[0], CommandLine["B"].Split('-')[1], CommandLine["I"]);
                                 }
