@@ -18,17 +18,17 @@ namespace bacnetConsole
             }
             else
             {
-                string test = "";
+                string argsCombined = "";
                 // Arguments are joined with no separator only to search for a help flag; this
                 // string is not used for parsing.
                 for (int i = 0; i < args.Length; i++)
                 {
-                    test += args[i];
+                    argsCombined += args[i];
                 }
 
                 // Checking for "-HELP" also matches "--HELP", so the first test adds nothing
                 // beyond the second.
-                if (test.ToUpper().Contains("--HELP") || test.ToUpper().Contains("-HELP"))
+                if (argsCombined.ToUpper().Contains("--HELP") || argsCombined.ToUpper().Contains("-HELP"))
                 {
                     printHELP();
                     return;
