@@ -147,8 +147,7 @@ namespace bacnetConsole
             Console.WriteLine(" /R=, Property ID");
             foreach (var value in Enum.GetValues(typeof(LxBacnetDriver.BACNET_PROPERTY_ID)))
             {
-                int test = (int)value;
-                string name = Enum.GetName(typeof(LxBacnetDriver.BACNET_PROPERTY_ID), test);
+                string name = Enum.GetName(typeof(LxBacnetDriver.BACNET_PROPERTY_ID), value);
                 // Enum names carry a five-character "PROP_" prefix, which is stripped so the list
                 // shows what /R expects.
                 Console.WriteLine("      " + name.Substring(5));
